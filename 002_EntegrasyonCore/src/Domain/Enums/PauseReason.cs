@@ -1,0 +1,16 @@
+namespace Entegrasyon.Core.Domain.Enums;
+
+/// <summary>
+/// V2.8 (S1) — App-server neden pause moduna gecti. Panel'e heartbeat
+/// icinde gonderilir; panel UI bu sinyali gorup "bilinmeyen davranis"
+/// yerine "sebebi sunu" mesaji gosterir. None = normal calisma.
+/// </summary>
+public enum PauseReason
+{
+    /// <summary>
+    /// Zero makes default(PauseReason) mean normal running; explicit values keep numbers fixed.
+    /// </summary>
+    None = 0,
+    BulkChange = 1,
+    PanelStopped = 2,  // V2.12: Panel Stop komutu ile bekleme modu
+}

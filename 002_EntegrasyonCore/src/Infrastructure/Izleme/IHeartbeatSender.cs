@@ -1,0 +1,12 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Entegrasyon.Core.Infrastructure.Izleme;
+
+public interface IHeartbeatSender
+{
+    /// <summary>
+    /// Sends one heartbeat signal.
+    /// </summary>
+    Task SendAsync(Heartbeat hb, CancellationToken ct);
+}
