@@ -93,3 +93,14 @@ public sealed record SaveListingItem(
     decimal? Kdv,
     decimal? Psf,
     string? ImageUrl);
+
+/// <summary>
+/// AlteNex'te bu hesabın yayındaki tek bir ilanı.
+/// </summary>
+public sealed record AlteNexListing(
+    int Code,
+    string Barcode,
+    string ProductName,
+    decimal Price,
+    int Stock,
+    DateOnly? Expiration);

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Entegrasyon.Core.Infrastructure.AlteNex;
 
 namespace Entegrasyon.Core.Infrastructure.Izleme;
 
