@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -41,4 +42,48 @@ public interface IFarmazonClient
         bool active,
         int page,
         CancellationToken ct);
+}
+
+public sealed class FarmazonOptions
+{
+    public string? VisitorId { get; set; }
+    public Uri BaseAddress { get; set; } = JsonApi.Address("FarmazonUrl");
+}
+
+public sealed class FarmazonAuthException(string message) : Exception(message);
+
+/// <summary>
+/// Farmazon'a HTTP/JSON ile bağlanır; oturum anahtarını saklar, her isteği <paramref name="counted"/> ile bildirir.
+/// </summary>
+public sealed class FarmazonClient(HttpClient http, FarmazonOptions options, Action<int> counted) : IFarmazonClient
+{
+    private string? _token;
+
+    public bool NeedsSignIn => _token is null;
+
+    public async Task SignInAsync(string username, string password, CancellationToken ct)
+        => _token = (await SendAsync<SignInResult>(HttpMethod.Post, "signin",
+            new { username, password, visitorId = options.VisitorId }, ct)).Token;
+
+    public Task<FarmazonCounts> GetCountsAsync(CancellationToken ct)
+        => SendAsync<FarmazonCounts>(HttpMethod.Get, "counts", null, ct);
+
+    public Task<IReadOnlyList<FarmazonListing>> GetListingsPageAsync(bool active, int page, CancellationToken ct)
+        => SendAsync<IReadOnlyList<FarmazonListing>>(HttpMethod.Get,
+            $"listings?active={active}&page={page}&size={FarmazonLimits.PageSize}", null, ct);
+
+    /// <summary>Reddedilen oturum anahtarı bırakılır; sonraki aktarım yeniden giriş yapar.</summary>
+    private Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
+    {
+        var request = new HttpRequestMessage(method, new Uri(options.BaseAddress, path));
+        if (_token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
+        counted(1);
+        return JsonApi.SendAsync<T>(http, request, body, message =>
+        {
+            _token = null;
+            return new FarmazonAuthException(message);
+        }, ct);
+    }
+
+    private sealed record SignInResult(string Token);
 }
