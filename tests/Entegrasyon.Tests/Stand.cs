@@ -1,7 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Entegrasyon.Core.Application.Sync;
+using Entegrasyon.Core.Application.Sync.Common;
 using Entegrasyon.Core.Infrastructure;
+using Entegrasyon.Core.Infrastructure.AlteNex;
+using Entegrasyon.Core.Infrastructure.Farmazon;
+using Entegrasyon.Core.Infrastructure.Izleme;
 using Entegrasyon.Stubs;
 
 namespace Entegrasyon.Tests;
@@ -32,5 +37,25 @@ public sealed class Stand : IDisposable
     public async Task<JsonElement> PostAsync(string altenexPath)
         => JsonSerializer.Deserialize<JsonElement>(await (await Http.PostAsync(new Uri(AlteNex, altenexPath), new StringContent(""))).Content.ReadAsStringAsync());
 
+    public async Task<JsonElement> GetStateAsync()
+        => JsonSerializer.Deserialize<JsonElement>(await Http.GetStringAsync(new Uri(AlteNex, "state")));
+
+    /// <summary>The clients and the runner, joined as TrayContext joins them, signed in to Farmazon.</summary>
+    public async Task<SyncRunner> RunnerAsync(SyncState state, ISyncClock clock, int bulkLimit = 10)
+    {
+        SyncRunner? runner = null;
+        var farmazon = new FarmazonClient(Http, new FarmazonOptions { VisitorId = "v", BaseAddress = Farmazon }, n => runner?.CountFarmazonRequest(n));
+        var options = new AlteNexOptions { Nick = "eczane", Password = "parola", BaseAddress = AlteNex };
+        var heartbeat = new HeartbeatSender(Http, new HeartbeatOptions { Nick = "eczane", SessionId = options.SessionId, BaseAddress = AlteNex });
+        runner = new SyncRunner(farmazon, new AlteNexClient(Http, options), heartbeat, state, clock, "1.0.0", "6.1", options.BatchSize, bulkLimit);
+        await farmazon.SignInAsync("eczane", "parola", default);
+        return runner;
+    }
+
     public void Dispose() => _server.Dispose();
+}
+
+public sealed class TestClock : ISyncClock
+{
+    public DateTime Now { get; set; } = new(2026, 12, 14, 9, 0, 0);
 }
