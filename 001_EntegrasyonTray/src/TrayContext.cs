@@ -142,7 +142,7 @@ internal sealed class TrayContext : ApplicationContext
             // ignored and still advance _lastPoll, but an auth failure rethrows so the login
             // warning is shown and the poll retries next run.
             if (now - _lastPoll >= PollEvery &&
-                _state.Mapping.Values.Any(e => e.Status == MappingStatus.PendingApproval))
+                _state.Mapping.Values.Any(e => e.Status == MappingStatus.RequestPending))
             {
                 try
                 {
@@ -164,7 +164,7 @@ internal sealed class TrayContext : ApplicationContext
             // Only a completed run clears the login block.
             _needsLogin = false;
             _icon.Text = Truncate63("AlteNex Entegrasyon — " + Describe(_last));
-            if (_last.Outcome is SyncOutcome.BatchRefused or SyncOutcome.Error)
+            if (_last.Outcome is SyncOutcome.BulkChange or SyncOutcome.Failed)
                 _icon.ShowBalloonTip(5000, "AlteNex Entegrasyon", _last.Reason, ToolTipIcon.Warning);
         }
         catch (FarmazonAuthException ex)
@@ -282,11 +282,11 @@ internal sealed class TrayContext : ApplicationContext
 
     private static string Describe(SyncSummary s) => s.Outcome switch
     {
-        SyncOutcome.UpToDate => $"{s.FinishedAt:HH:mm} değişiklik yok",
-        SyncOutcome.Success => $"{s.FinishedAt:HH:mm} açılan {s.Opened}, güncellenen {s.Updated}, kaldırılan {s.Unpublished}",
-        SyncOutcome.Baselined => $"{s.FinishedAt:HH:mm} kurulum tabanı oluşturuldu",
-        SyncOutcome.BatchRefused => $"{s.FinishedAt:HH:mm} toplu değişiklik, aktarılmadı",
-        SyncOutcome.RateLimited => "Farmazon istek sınırı, bekliyor",
+        SyncOutcome.NoChange => $"{s.FinishedAt:HH:mm} değişiklik yok",
+        SyncOutcome.Partial => $"{s.FinishedAt:HH:mm} açılan {s.Opened}, güncellenen {s.Updated}, kaldırılan {s.Unpublished}",
+        SyncOutcome.Initialized => $"{s.FinishedAt:HH:mm} kurulum tabanı oluşturuldu",
+        SyncOutcome.BulkChange => $"{s.FinishedAt:HH:mm} toplu değişiklik, aktarılmadı",
+        SyncOutcome.Skipped => "Farmazon istek sınırı, bekliyor",
         _ => $"{s.FinishedAt:HH:mm} hata: {s.Reason}"
     };
 

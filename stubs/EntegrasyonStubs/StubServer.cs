@@ -15,8 +15,26 @@ public sealed record StubData(FarmazonAccount Farmazon, AlteNexAccount AlteNex);
 
 public sealed record FarmazonAccount(string User, string Password, List<FarmazonListing> Active, List<FarmazonListing> Passive);
 
-/// <summary>Latest.InstallerLocation: the installer file, relative to the data file.</summary>
+/// <summary>Latest.InstallerLocation: the installer, relative to the data file.</summary>
 public sealed record AlteNexAccount(string Nick, string Password, List<KnownBarcode> Catalogue, List<AlteNexListing> Listings, VersionInfo Latest);
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        if (args.Length == 0) Console.WriteLine("Installer stand-in: nothing to install.");
+        else Serve(int.Parse(args[0]), args[1]);
+    }
+
+    /// <summary>Kept out of Main, so that the installer stand-in runs without the core beside it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void Serve(int port, string dataFile)
+    {
+        using var server = new StubServer(port, dataFile);
+        Console.WriteLine($"Farmazon and AlteNex stand-in on http://127.0.0.1:{port}/farmazon/ and /altenex/");
+        Thread.Sleep(Timeout.Infinite);
+    }
+}
 
 public sealed class StubServer : IDisposable
 {
@@ -25,7 +43,7 @@ public sealed class StubServer : IDisposable
     private readonly HashSet<string> _tokens = [];
     private readonly Dictionary<int, AlteNexListing?> _edits = []; // null: withdrawn
     private readonly Dictionary<int, (SaveListingItem Item, RequestStatus Status)> _requests = [];
-    private (string? Nick, string? Session, Heartbeat Heartbeat)? _heartbeat;
+    private Heartbeat? _heartbeat;
     private int _nextCode = 1000;
 
     public StubServer(int port, string dataFile)
@@ -34,18 +52,6 @@ public sealed class StubServer : IDisposable
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
         Task.Run(ServeAsync);
-    }
-
-    public static void Main(string[] args)
-    {
-        if (args.Length == 0)
-        {
-            Console.WriteLine("Installer stand-in: nothing to install.");
-            return;
-        }
-        using var server = new StubServer(int.Parse(args[0]), args[1]);
-        Console.WriteLine($"Farmazon and AlteNex stand-in on http://127.0.0.1:{args[0]}/farmazon/ and /altenex/");
-        Thread.Sleep(Timeout.Infinite);
     }
 
     public void Dispose() => _listener.Close();
@@ -79,7 +85,7 @@ public sealed class StubServer : IDisposable
             var fz = data.Farmazon;
             if (path[1] == "signin")
             {
-                var signIn = JsonSerializer.Deserialize<Dictionary<string, string?>>(body, JsonApi.Options)!;
+                var signIn = Read<Dictionary<string, string?>>(body);
                 if (signIn["username"] != fz.User || signIn["password"] != fz.Password) return (401, "Kullanıcı adı veya parola hatalı");
                 var token = Guid.NewGuid().ToString();
                 _tokens.Add(token);
@@ -100,7 +106,7 @@ public sealed class StubServer : IDisposable
             case "installer":
                 return (200, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_dataFile))!, ax.Latest.InstallerLocation)));
             case "state":
-                return (200, new { _heartbeat?.Nick, _heartbeat?.Session, _heartbeat?.Heartbeat, Listings = Listings(ax), Requests = _requests.Values.Select(r => r.Status) });
+                return (200, new { Heartbeat = _heartbeat, Listings = Listings(ax), Requests = _requests.Values.Select(r => r.Status) });
             case "requests" when path.Length == 4 && path[3] == "approve":
                 var item = _requests[code].Item;
                 var listing = Add(new AlteNexListing(_nextCode++, item.Barcode, item.ProductName, item.Price, item.Stock, item.Expiration));
@@ -111,7 +117,7 @@ public sealed class StubServer : IDisposable
                 return (200, _requests[code].Status);
             case "heartbeat":
                 if (q["nick"] != ax.Nick) return (401, "Takma ad bilinmiyor");
-                _heartbeat = (q["nick"], q["session"], JsonSerializer.Deserialize<Heartbeat>(body, JsonApi.Options)!);
+                _heartbeat = Read<Heartbeat>(body);
                 return (200, new { });
         }
 
@@ -140,10 +146,7 @@ public sealed class StubServer : IDisposable
         return (404, "Bilinmeyen yol");
     }
 
-    /// <summary>
-    /// A code that is listed updates that listing; a barcode the catalogue knows opens a listing
-    /// under a new code, unless one with that barcode is listed already; any other opens a request.
-    /// </summary>
+    /// <summary>A listed code updates; a known, unlisted barcode opens a listing; any other opens a request.</summary>
     private SaveResult Save(AlteNexAccount ax, SaveListingItem i)
     {
         var listings = Listings(ax);

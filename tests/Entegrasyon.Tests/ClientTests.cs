@@ -6,9 +6,11 @@ namespace Entegrasyon.Tests;
 public class ClientTests
 {
     [Fact]
-    public async Task Farmazon_sign_in_guards_reads_that_follow_the_data_file_and_counts_each_request()
+    public async Task Clients_refuse_wrong_passwords_and_Farmazon_reads_follow_the_data_file()
     {
         using var stand = new Stand();
+        var altenex = new AlteNexClient(Stand.Http, new AlteNexOptions { Nick = "eczane", Password = "yanlis", BaseAddress = stand.AlteNex });
+        await Assert.ThrowsAsync<AlteNexAuthException>(() => altenex.GetMyListingsAsync(null, default));
         var requests = 0;
         var farmazon = new FarmazonClient(Stand.Http, new FarmazonOptions { VisitorId = "v", BaseAddress = stand.Farmazon }, n => requests += n);
         await Assert.ThrowsAsync<FarmazonAuthException>(() => farmazon.SignInAsync("eczane", "yanlis", default));
@@ -22,13 +24,5 @@ public class ClientTests
         Assert.Equal(new FarmazonCounts(4, 0), await farmazon.GetCountsAsync(default));
         Assert.Equal([1, 2, 3, 4], (await farmazon.GetListingsPageAsync(true, 1, default)).Select(l => l.Id));
         Assert.Equal(6, requests);
-    }
-
-    [Fact]
-    public async Task AlteNex_refuses_a_wrong_password()
-    {
-        using var stand = new Stand();
-        var altenex = new AlteNexClient(Stand.Http, new AlteNexOptions { Nick = "eczane", Password = "yanlis", BaseAddress = stand.AlteNex });
-        await Assert.ThrowsAsync<AlteNexAuthException>(() => altenex.GetMyListingsAsync(null, default));
     }
 }

@@ -34,9 +34,6 @@ public sealed class Stand : IDisposable
     public void Edit(Func<StubData, StubData> change)
         => File.WriteAllText(DataFile, JsonSerializer.Serialize(change(JsonSerializer.Deserialize<StubData>(File.ReadAllText(DataFile), JsonApi.Options)!), JsonApi.Options));
 
-    public async Task<JsonElement> PostAsync(string altenexPath)
-        => JsonSerializer.Deserialize<JsonElement>(await (await Http.PostAsync(new Uri(AlteNex, altenexPath), new StringContent(""))).Content.ReadAsStringAsync());
-
     public async Task<JsonElement> GetStateAsync()
         => JsonSerializer.Deserialize<JsonElement>(await Http.GetStringAsync(new Uri(AlteNex, "state")));
 

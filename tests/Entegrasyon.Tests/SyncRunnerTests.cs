@@ -36,7 +36,7 @@ public class SyncRunnerTests
         Assert.Equal((SyncOutcome.Partial, 0, 1, 1), (third.Outcome, third.Opened, third.Updated, third.Unpublished));
         Assert.Equal(5, third.FarmazonRequests);
 
-        await stand.PostAsync($"requests/{state.Mapping[4].RequestCode}/approve");
+        await Stand.Http.PostAsync(new Uri(stand.AlteNex, $"requests/{state.Mapping[4].RequestCode}/approve"), new StringContent(""));
         await runner.PollPendingRequestsAsync(default);
         Assert.Equal(MappingStatus.Published, state.Mapping[4].Status);
 

@@ -28,16 +28,12 @@ public static class JsonApi
     public static async Task<T> SendAsync<T>(HttpClient http, HttpRequestMessage request, object? body,
         Func<string, Exception> unauthorized, CancellationToken ct)
     {
-        using (request)
-        {
-            if (body is not null)
-                request.Content = new StringContent(JsonSerializer.Serialize(body, Options), Encoding.UTF8, "application/json");
-            using var response = await http.SendAsync(request, ct);
-            var text = await response.Content.ReadAsStringAsync();
-            if (response.StatusCode == HttpStatusCode.Unauthorized) throw unauthorized(text);
-            if (!response.IsSuccessStatusCode) throw new HttpRequestException($"{(int)response.StatusCode}: {text}");
-            return JsonSerializer.Deserialize<T>(text, Options)!;
-        }
+        if (body is not null) request.Content = new StringContent(JsonSerializer.Serialize(body, Options), Encoding.UTF8, "application/json");
+        using var response = await http.SendAsync(request, ct);
+        var text = await response.Content.ReadAsStringAsync();
+        if (response.StatusCode == HttpStatusCode.Unauthorized) throw unauthorized(text);
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException($"{(int)response.StatusCode}: {text}");
+        return JsonSerializer.Deserialize<T>(text, Options)!;
     }
 
     private sealed class DateOnlyConverter : JsonConverter<DateOnly>

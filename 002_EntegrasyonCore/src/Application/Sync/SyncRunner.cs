@@ -25,7 +25,6 @@ public sealed class SyncRunner(
 {
     private int _runRequests;
 
-    /// <summary>Farmazon'a giden istekler saatiyle kaydedilir; önceki günlerinki atılır.</summary>
     public void CountFarmazonRequest(int n)
     {
         var now = clock.Now;
@@ -34,7 +33,6 @@ public sealed class SyncRunner(
         _runRequests += n;
     }
 
-    /// <summary>Bekleyen ürün talepleri: onaylanan yayına alınır, reddedilen nedeniyle kaydedilir.</summary>
     public async Task PollPendingRequestsAsync(CancellationToken ct)
     {
         foreach (var e in state.Mapping.Values.Where(e => e.Status == MappingStatus.RequestPending).ToList())
@@ -113,15 +111,11 @@ public sealed class SyncRunner(
     private async Task<List<FarmazonListing>> ReadAsync(bool active, CancellationToken ct)
     {
         var listings = new List<FarmazonListing>();
-        for (var page = 1; page <= FarmazonLimits.MaxPagesPerRun; page++)
-            listings.AddRange(await farmazon.GetListingsPageAsync(active, page, ct));
+        for (var page = 1; page <= FarmazonLimits.MaxPagesPerRun; page++) listings.AddRange(await farmazon.GetListingsPageAsync(active, page, ct));
         return listings;
     }
 
-    /// <summary>
-    /// İlk aktarım: AlteNex'teki ilanlar aktif Farmazon ilanlarına barkodla eşlenir; tek eşleşme
-    /// yayında sayılır, belirsiz olanlar aynı barkodla bir daha açılmasın diye reddedilmiş kaydedilir.
-    /// </summary>
+    /// <summary>İlk aktarım: belirsiz eşleşmeler aynı barkodla bir daha açılmasın diye reddedilmiş kaydedilir.</summary>
     private async Task<List<AmbiguousListing>> BaselineAsync(List<FarmazonListing> active, CancellationToken ct)
     {
         var mine = await altenex.GetMyListingsAsync(null, ct);
@@ -139,8 +133,7 @@ public sealed class SyncRunner(
                 continue;
             }
 
-            var a = new AmbiguousListing(hits[0], hits.Count > 1
-                ? $"{l.Name}: barkodu {hits.Count} AlteNex ilanına uyuyor"
+            var a = new AmbiguousListing(hits[0], hits.Count > 1 ? $"{l.Name}: barkodu {hits.Count} AlteNex ilanına uyuyor"
                 : $"{l.Name}: {hits[0].Barcode} barkodlu AlteNex ilanı {sharing} Farmazon ilanına uyuyor");
             ambiguous.Add(a);
             (entry.Status, entry.LastError) = (MappingStatus.Rejected, a.Reason);
@@ -156,8 +149,7 @@ public sealed class SyncRunner(
         var valid = active.Except(invalid.Select(i => i.Source)).ToList();
         var openable = valid.Where(l => !state.Mapping.TryGetValue(l.Id, out var e) || e.Status is MappingStatus.PendingNew
             or MappingStatus.Unpublished or MappingStatus.OpenFailed or MappingStatus.Rejected).ToList();
-        var known = openable.Count == 0
-            ? new Dictionary<string, KnownBarcode>()
+        var known = openable.Count == 0 ? new Dictionary<string, KnownBarcode>()
             : await altenex.LookupBarcodesAsync(openable.SelectMany(l => l.Barcodes).Distinct().ToList(), ct);
 
         var news = new List<NewListing>();
@@ -202,7 +194,7 @@ public sealed class SyncRunner(
                 if (!state.Mapping.TryGetValue(n.Source.Id, out var e)) state.Mapping[n.Source.Id] = e = new MappingEntry { FarmazonId = n.Source.Id };
                 e.LastSent = SentValues.From(n.Source, n.Barcode);
                 var r = results.FirstOrDefault(x => x.Barcode == n.Barcode);
-                if (Error(r?.Error, r?.Message) is { } error)
+                if (Error(r) is { } error)
                 {
                     e.Attempts++;
                     Fail(e, MappingStatus.OpenFailed, error, run);
@@ -223,22 +215,14 @@ public sealed class SyncRunner(
         foreach (var batch in Batches(plan.Updates.Where(u => u.NeedsFullSave).ToList()))
         {
             var results = await altenex.SaveListingsAsync(batch.Select(u => Item(u.Source, SentBarcode(u.Source), u.AlteNexCode)).ToList(), ct);
-            foreach (var u in batch)
-            {
-                var r = results.FirstOrDefault(x => x.Barcode == SentBarcode(u.Source));
-                Updated(u, Error(r?.Error, r?.Message), run);
-            }
+            foreach (var u in batch) Updated(u, Error(results.FirstOrDefault(x => x.Barcode == SentBarcode(u.Source))), run);
         }
 
         foreach (var batch in Batches(plan.Updates.Where(u => !u.NeedsFullSave).ToList()))
         {
             var results = await altenex.QuickEditAsync(batch.Select(u =>
                 new QuickEditItem(u.AlteNexCode, u.Source.ErpCode, u.Price, u.Stock, u.Expiration, false)).ToList(), ct);
-            foreach (var u in batch)
-            {
-                var r = results.FirstOrDefault(x => x.Code == u.AlteNexCode);
-                Updated(u, Error(r?.Error, r?.Message), run);
-            }
+            foreach (var u in batch) Updated(u, Error(results.FirstOrDefault(x => x.Code == u.AlteNexCode)), run);
         }
 
         foreach (var batch in Batches(plan.Unpublishes))
@@ -246,8 +230,7 @@ public sealed class SyncRunner(
             var results = await altenex.QuickEditAsync(batch.Select(w => new QuickEditItem(w.AlteNexCode, null, null, null, null, true)).ToList(), ct);
             foreach (var w in batch)
             {
-                var r = results.FirstOrDefault(x => x.Code == w.AlteNexCode);
-                if (Error(r?.Error, r?.Message) is { } error) Fail(state.Mapping[w.FarmazonId], MappingStatus.UpdateFailed, error, run);
+                if (Error(results.FirstOrDefault(x => x.Code == w.AlteNexCode)) is { } error) Fail(state.Mapping[w.FarmazonId], MappingStatus.UpdateFailed, error, run);
                 else
                 {
                     state.Mapping[w.FarmazonId].Status = MappingStatus.Unpublished;
@@ -277,7 +260,9 @@ public sealed class SyncRunner(
         run.Notes.Add($"Farmazon {e.FarmazonId}: {error}");
     }
 
-    private static string? Error(bool? error, string? message) => error == false ? null : message ?? "AlteNex yanıt vermedi";
+    private static string? Error(SaveResult? r) => r is { Error: false } ? null : r?.Message ?? "AlteNex yanıt vermedi";
+
+    private static string? Error(QuickEditResult? r) => r is { Error: false } ? null : r?.Message ?? "AlteNex yanıt vermedi";
 
     private string SentBarcode(FarmazonListing l) => state.Mapping[l.Id].LastSent?.Barcode ?? l.Barcodes[0];
 
