@@ -104,6 +104,13 @@ internal sealed class TrayContext : ApplicationContext
             return;
         }
 
+        // A click during a run is refused and not recorded against the limit.
+        if (_running)
+        {
+            _icon.ShowBalloonTip(5000, "AlteNex Entegrasyon", "Aktarım zaten sürüyor.", ToolTipIcon.Info);
+            return;
+        }
+
         // Demo credentials skip the manual-run limit; a refused run shows the reason and records
         // nothing.
         if (!_credentials.Demo && !_state.CanRunManually(DateTime.Now, out var reason))
@@ -131,9 +138,12 @@ internal sealed class TrayContext : ApplicationContext
 
         _running = true;
         _icon.Text = "AlteNex Entegrasyon — aktarım sürüyor";
+        SyncRunner? runner = null;
         try
         {
             EnsureClients();
+            // Settings saved while this run awaits drop _runner; the run goes on with its own.
+            runner = _runner!;
             if (_farmazon!.NeedsSignIn)
                 await _farmazon.SignInAsync(_credentials.FarmazonUser, _credentials.FarmazonPassword,
                     CancellationToken.None);
@@ -146,7 +156,7 @@ internal sealed class TrayContext : ApplicationContext
             {
                 try
                 {
-                    await _runner!.PollPendingRequestsAsync(CancellationToken.None);
+                    await runner.PollPendingRequestsAsync(CancellationToken.None);
                 }
                 catch (AlteNexAuthException)
                 {
@@ -159,7 +169,7 @@ internal sealed class TrayContext : ApplicationContext
                 _lastPoll = now;
             }
 
-            _last = await _runner!.RunAsync(CancellationToken.None);
+            _last = await runner.RunAsync(CancellationToken.None);
             _store.AppendHistory(_last);
             // Only a completed run clears the login block.
             _needsLogin = false;
@@ -187,6 +197,9 @@ internal sealed class TrayContext : ApplicationContext
             _store.SaveState(_state);
             _running = false;
         }
+
+        // Settings saved during the run asked for a run with the new clients.
+        if (runner is not null && _runner is null) await RunAsync(true);
     }
 
     private async Task<bool> TryUpdateAsync(DateTime now)
