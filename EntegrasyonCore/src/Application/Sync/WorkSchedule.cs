@@ -34,5 +34,5 @@ public static class WorkSchedule
 
     /// <summary>Bir sonraki otomatik taramaya kadarki bekleme: 20-30 dk araliginda rastgele.</summary>
     public static TimeSpan NextInterval(Random random)
-        => TimeSpan.FromMinutes(random.Next(DayEndHour, 31));
+        => TimeSpan.FromMinutes(random.Next(20, 31));
 }
