@@ -1,7 +1,7 @@
 namespace Entegrasyon.Core.Domain.Enums;
 
 /// <summary>
-/// V2.8 (S1) — App-server neden pause moduna gecti. Panel'e heartbeat
+/// App-server neden pause moduna gecti. Panel'e heartbeat
 /// icinde gonderilir; panel UI bu sinyali gorup "bilinmeyen davranis"
 /// yerine "sebebi sunu" mesaji gosterir. None = normal calisma.
 /// </summary>
@@ -12,5 +12,5 @@ public enum PauseReason
     /// </summary>
     None = 0,
     BulkChange = 1,
-    PanelStopped = 2,  // V2.12: Panel Stop komutu ile bekleme modu
+    PanelStopped = 2,  // Panel Stop komutu ile bekleme modu
 }

@@ -1,7 +1,7 @@
 namespace Entegrasyon.Core.Domain.Enums;
 
 /// <summary>
-/// V2.12 — Panel backend'ten app-server'a gonderilen komut enum'u.
+/// Panel backend'ten app-server'a gonderilen komut enum'u.
 /// Heartbeat response'inda tek bir alan olarak dolanir (status/orders ile ayni pattern).
 /// - None: Normal operation ("bekle ve devam et" mesaji zaten backend ↔ orchestrator arasinda).
 /// - Resume: Bekle-moddan normale donus (PauseReason=None ile esdeger).

@@ -3,16 +3,16 @@ using System.Text.Json.Serialization;
 namespace Entegrasyon.Core.Infrastructure.AlteNex;
 
 /// <summary>
-/// V2.12 — /api/panel/heartbeat POST ve GET sonuçlarında kullanılan ürün problemi listesi.
+/// /api/panel/heartbeat POST ve GET sonuçlarında kullanılan ürün problemi listesi.
 /// </summary>
 public sealed record ProblemListing(int FarmazonId, string Reason);
 
 /// <summary>
-/// ActiveProductService tarafindan Panel backend'ine gonderilen heartbeat yuku.
+/// SyncRunner tarafindan Panel backend'ine gonderilen heartbeat yuku.
 /// App-server her dongu basi gonderir; backend panel sayfasinda "son gorulen" gosterir.
-/// PauseReason: V2.8 (S1) direktifi ile backend'den doner — bulk_change_detector yuksek
+/// PauseReason: backend'den doner — bulk_change_detector yuksek
 /// miktarda delta tespit ettiğinde 'bulk_change' gonderilir; panel UI uyari gosterir.
-/// Problems: V2.12 — heartbeat icine dahil edilir; Problems doluysa order_history'ye OrderCode="PROBLEM" yazilir.
+/// Problems: heartbeat icine dahil edilir; Problems doluysa order_history'ye OrderCode="PROBLEM" yazilir.
 /// </summary>
 public sealed record Heartbeat(
     string AppVersion,
